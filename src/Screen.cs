@@ -20,6 +20,7 @@ internal static class Screen {
     static string? _serving;
 
     static bool Off => Environment.GetEnvironmentVariable("VALNOVIK_SUITE_BUILTIN") == "1"; // also the kill-switch
+    static string Server => Environment.GetEnvironmentVariable("SCREEN_SERVER") ?? "https://valnovik.app/suite/"; // the update server's base address; SCREEN_SERVER points it at a stand-in
 
     /// <summary>The verified remote bytes for <paramref name="rel"/>, or null for the frozen copy. The
     /// version is picked when index.html is read and kept for every later file, so a version never mixes.</summary>
@@ -52,8 +53,8 @@ internal static class Screen {
         try {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             http.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true }; // a fixed product URL — never serve one stale ack
-            var pack = await http.GetByteArrayAsync("https://valnovik.app/suite/screen.json");
-            var sig = Convert.FromBase64String((await http.GetStringAsync("https://valnovik.app/suite/screen.sig")).Trim());
+            var pack = await http.GetByteArrayAsync(Server + "screen.json");
+            var sig = Convert.FromBase64String((await http.GetStringAsync(Server + "screen.sig")).Trim());
             if (!Ed25519.Verify(Convert.FromBase64String(Key), pack, sig)) return; // unsigned or bad → ignore entirely
             if (JsonNode.Parse(pack) is not JsonObject doc) return;
             // A missing api field becomes int.MaxValue, so an absent field is always rejected.
