@@ -60,8 +60,9 @@ internal static class Screen {
             // A missing api field becomes int.MaxValue, so an absent field is always rejected.
             if ((doc["schema"]?.GetValue<int>() ?? 0) != 1 || (doc["api"]?.GetValue<int>() ?? int.MaxValue) > Api) return; // 0 = field absent, never wildcard-install
             var v = doc["v"]?.GetValue<string>() ?? "";
-            // Re-installing the active version would delete the directory currently being served.
-            if (!Ver.IsMatch(v) || v == Current() || doc["files"] is not JsonObject files) return;
+            // Re-installing the active or the served version would delete a directory that Read
+            // resolves files under; after a newer install this session, the two differ.
+            if (!Ver.IsMatch(v) || v == Current() || v == _serving || doc["files"] is not JsonObject files) return;
             var final = Path.Combine(Root, v);
             var part = final + ".part";
             // Leftovers from an interrupted earlier attempt would otherwise mix into this version.
