@@ -134,7 +134,7 @@ internal static class Ed25519 {
         // square root of -1) corrects it.
         if (Mod(x * x - x2) != 0) x = Mod(x * I);
         if (Mod(x * x - x2) != 0) return null;
-        return (int)(x & 1) == sign ? x : P - x;
+        return (x & 1) == sign ? x : P - x;
     }
 
     static BigInteger[]? Point(byte[] b) {
